@@ -41,6 +41,6 @@ public static class ModelExtensions
     private static bool HasODataNotUpdateAttribute(PropertyInfo propertyInfo)
     {
         // Inherit true also finds the attribute on overridden properties declared in a base class.
-        return propertyInfo.GetCustomAttributes(typeof(ODataNotUpdateAttribute), true).Length != 0;
+        return Attribute.GetCustomAttributes(propertyInfo, typeof(ODataNotUpdateAttribute), true).Length != 0;
     }
 }
