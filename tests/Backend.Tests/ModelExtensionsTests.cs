@@ -27,13 +27,16 @@ public class ModelExtensionsTests
 
         [ODataNotUpdate]
         public string Locked { get; set; }
+
+        [ODataNotUpdate(false)]
+        public string Unlocked { get; set; }
     }
 
     [Fact]
     public void CopySkipsCollectionsAndMarkedProperties()
     {
-        var from = new Derived { Added = 1, Name = "new", Data = new byte[] { 1 }, Items = new List<int> { 1 }, Locked = "new" };
-        var to = new Derived { Added = 2, Name = "old", Data = new byte[] { 2 }, Items = new List<int> { 2 }, Locked = "old" };
+        var from = new Derived { Added = 1, Name = "new", Data = new byte[] { 1 }, Items = new List<int> { 1 }, Locked = "new", Unlocked = "new" };
+        var to = new Derived { Added = 2, Name = "old", Data = new byte[] { 2 }, Items = new List<int> { 2 }, Locked = "old", Unlocked = "old" };
 
         from.Copy(to);
 
@@ -41,6 +44,7 @@ public class ModelExtensionsTests
         Assert.Equal(new byte[] { 1 }, to.Data);
         Assert.Equal(new List<int> { 2 }, to.Items);
         Assert.Equal("old", to.Locked);
+        Assert.Equal("new", to.Unlocked);
         Assert.Equal(2, to.Added);
     }
 }

@@ -40,7 +40,8 @@ public static class ModelExtensions
 
     private static bool HasODataNotUpdateAttribute(PropertyInfo propertyInfo)
     {
-        // Inherit true also finds the attribute on overridden properties declared in a base class.
-        return Attribute.GetCustomAttributes(propertyInfo, typeof(ODataNotUpdateAttribute), true).Length != 0;
+        // Inherit true also finds the attribute on overridden properties declared in a base class;
+        // as in PATCH, only an attribute whose Value is true locks the property.
+        return Attribute.GetCustomAttribute(propertyInfo, typeof(ODataNotUpdateAttribute), true) is ODataNotUpdateAttribute attribute && attribute.Value;
     }
 }
