@@ -41,7 +41,7 @@ namespace Substantive.AspNetCore.OData
         /// Gets an IQueryable&lt;<typeparamref name="TEntity"/>> representing available entities.
         /// </summary>
         [HttpGet, EnableQuery(MaxExpansionDepth = 1, PageSize = 100)]
-        [ProducesResponseType(200)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
         [ProducesDefaultResponseType(typeof(ApiErrorJsonResponse<ProblemDetails>))]
         public virtual ActionResult<IQueryable<TEntity>> Get()
         {
@@ -57,8 +57,8 @@ namespace Substantive.AspNetCore.OData
         /// <param name="key">The entity's UUID</param>
         /// <returns>HTTP results</returns>
         [HttpGet("{key}"), EnableQuery(MaxExpansionDepth = 1)]
-        [ProducesResponseType(200)]
-        [ProducesResponseType(404)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
+        [ProducesResponseType(StatusCodes.Status404NotFound)]
         [ProducesDefaultResponseType(typeof(ApiErrorJsonResponse<ProblemDetails>))]
         public virtual async Task<ActionResult<TEntity>> Get(System.Guid key)
         {
@@ -78,7 +78,7 @@ namespace Substantive.AspNetCore.OData
         /// <param name="entity">The model entity as modified from JSON response</param>
         /// <returns>HTTP response to the create action</returns>
         [HttpPost]
-        [ProducesResponseType(201)]
+        [ProducesResponseType(StatusCodes.Status201Created)]
         [ProducesDefaultResponseType(typeof(ApiErrorJsonResponse<ProblemDetails>))]
         public virtual async Task<ActionResult<TEntity>> Post([FromBody] TEntity entity)
         {
@@ -97,8 +97,8 @@ namespace Substantive.AspNetCore.OData
         /// <param name="updatedEntity">The model entity as modified from JSON response</param>
         /// <returns>HTTP response to the update action</returns>
         [HttpPut("{key}")]
-        [ProducesResponseType(200)]
-        [ProducesResponseType(404)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
+        [ProducesResponseType(StatusCodes.Status404NotFound)]
         [ProducesDefaultResponseType(typeof(ApiErrorJsonResponse<ProblemDetails>))]
         public virtual async Task<ActionResult<TEntity>> Put(System.Guid key, [FromBody] TEntity updatedEntity)
         {
@@ -131,8 +131,8 @@ namespace Substantive.AspNetCore.OData
         /// <param name="updatedEntity">The model delta entity as modified from JSON response</param>
         /// <returns>HTTP response to the update action</returns>
         [HttpPatch("{key}")]
-        [ProducesResponseType(200)]
-        [ProducesResponseType(404)]
+        [ProducesResponseType(StatusCodes.Status200OK)]
+        [ProducesResponseType(StatusCodes.Status404NotFound)]
         [ProducesDefaultResponseType(typeof(ApiErrorJsonResponse<ProblemDetails>))]
         public virtual async Task<ActionResult<TEntity>> Patch(System.Guid key, Delta<TEntity> updatedEntity)
         {
@@ -152,8 +152,8 @@ namespace Substantive.AspNetCore.OData
         /// <param name="key">The UUID to delete</param>
         /// <returns>HTTP response to the delete action</returns>
         [HttpDelete("{key}")]
-        [ProducesResponseType(204)]
-        [ProducesResponseType(404)]
+        [ProducesResponseType(StatusCodes.Status204NoContent)]
+        [ProducesResponseType(StatusCodes.Status404NotFound)]
         [ProducesDefaultResponseType(typeof(ApiErrorJsonResponse<ProblemDetails>))]
         public virtual async Task<ActionResult> Delete(System.Guid key)
         {
