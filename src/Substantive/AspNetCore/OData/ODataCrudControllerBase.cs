@@ -47,8 +47,7 @@ namespace Substantive.AspNetCore.OData
         {
             // The query is returned unexecuted so EnableQuery can apply filters, expansion to one
             // level and a page size of 100 in the database.
-            var completeSet = this.Context.Set<TEntity>().AsQueryable();
-            return (ActionResult<IQueryable<TEntity>>)this.Ok(completeSet);
+            return this.Ok(this.Context.Set<TEntity>().AsQueryable());
         }
 
         /// <summary>
@@ -67,7 +66,7 @@ namespace Substantive.AspNetCore.OData
             var result = await this.Context.Set<TEntity>().FindAsync(new object[] { key }, this.HttpContext.RequestAborted).ConfigureAwait(false);
             if (object.ReferenceEquals(result, null))
             {
-                return (ActionResult<TEntity>)this.NotFound();
+                return this.NotFound();
             }
             return this.Ok(result);
         }
@@ -87,7 +86,7 @@ namespace Substantive.AspNetCore.OData
 
             // The entity is returned after saving so any values set by the database on insert
             // appear in the response.
-            return (ActionResult<TEntity>)this.Created(entity);
+            return this.Created(entity);
         }
 
         /// <summary>
